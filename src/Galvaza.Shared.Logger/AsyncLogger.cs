@@ -234,11 +234,11 @@ public sealed class AsyncLogger : IAsyncDisposable
             var handler = this.LogReceived;
             if (handler is not null)
             {
-                foreach (var @delegate in handler.GetInvocationList().Cast<Action<LogEntry>>())
+                foreach (var subscriber in handler.GetInvocationList().Cast<Action<LogEntry>>())
                 {
                     try
                     {
-                        @delegate(entry);
+                        subscriber(entry);
                     }
                     catch (Exception ex)
                     {

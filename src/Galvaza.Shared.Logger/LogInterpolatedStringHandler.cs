@@ -22,7 +22,7 @@ public ref struct LogInterpolatedStringHandler
     /// </summary>
     /// <remarks>This handler is designed to minimize overhead by only performing string interpolation and
     /// formatting when logging is enabled, improving performance in high-throughput scenarios. All appended values are
-    /// ignored if is Enabled is <c>false</c>.</remarks>
+    /// ignored if <see cref="IsEnabled"/> is <c>false</c>.</remarks>
     /// <param name="literalLength">The length in characters of the literal portion of the interpolated string.</param>
     /// <param name="formattedCount">The number of formatted values contained within the interpolated string.</param>
     /// <param name="logger">The asynchronous logger instance used to determine whether logging is enabled for this message.</param>
@@ -45,7 +45,7 @@ public ref struct LogInterpolatedStringHandler
     /// </summary>
     /// <remarks>This handler is designed to minimize overhead by only performing string interpolation and
     /// formatting when logging is enabled, improving performance in high-throughput scenarios. All appended values are
-    /// ignored if is Enabled is <c>false</c>.</remarks>
+    /// ignored if <see cref="IsEnabled"/> is <c>false</c>.</remarks>
     /// <param name="literalLength">The length in characters of the literal portion of the interpolated string.</param>
     /// <param name="formattedCount">The number of formatted values contained within the interpolated string.</param>
     /// <param name="logger">The asynchronous logger instance used to determine whether logging is enabled for this message.</param>
@@ -58,7 +58,7 @@ public ref struct LogInterpolatedStringHandler
     }
 
     /// <summary>
-    /// Gets a value indicating whether the feature is currently enabled.
+    /// Gets a value indicating whether logging is enabled for this message.
     /// </summary>
     public bool IsEnabled { get; }
 
